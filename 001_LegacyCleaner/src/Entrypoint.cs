@@ -128,7 +128,7 @@ namespace LegacyCleaner
 
         Log("Macro Written");
 
-        exitCode = StartProcess(processPath, arguments);
+        exitCode = StartProcess(processPath.Trim('"'), arguments);
 
         Log($"Process Returned: {exitCode}");
 

@@ -1,13 +1,9 @@
-using Minotec.Bootstrapper.Broadcaster;
 using Minotec.Bootstrapper.Model;
-using Minotec.Bootstrapper.View;
-using Minotec.Resources.DataModels;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using Microsoft.Win32;
-using Minotec.Resources;
 
 namespace Minotec.Bootstrapper
 {
@@ -34,7 +30,7 @@ namespace Minotec.Bootstrapper
         // the other Program Files folder if the registry path does not exist
         public static String GetLaunchablePath(string installPath)
         {
-            string possiblePath = installPath + '\\';
+            string possiblePath = installPath + Path.DirectorySeparatorChar;
             
 
             // Trust the registry in most cases
