@@ -4,16 +4,16 @@ namespace Minotec.Bootstrapper.Model
 {
     public class BootstrapperApplicationModel
     {
+        private readonly BootstrapperApplication bootstrapperApplication;
+
         public BootstrapperApplicationModel(BootstrapperApplication bootstrapperApplication)
         {
-            BootstrapperApplication = bootstrapperApplication;
+            this.bootstrapperApplication = bootstrapperApplication;
         }
-
-        public BootstrapperApplication BootstrapperApplication { get; private set; }
 
         public void LogMessage(string message)
         {
-            BootstrapperApplication.Engine.Log(LogLevel.Standard, message);
+            bootstrapperApplication.Engine.Log(LogLevel.Standard, message);
         }
     }
 }
