@@ -8,8 +8,10 @@ namespace Tests
 {
     public class LegacyCleanerTests
     {
-        static string LegacyCleaner(string arguments) =>
-            Machine.Run("mono", $"LegacyCleaner.exe {arguments}");
+        static string LegacyCleaner(string arguments) => LegacyCleaner(arguments, out _);
+
+        static string LegacyCleaner(string arguments, out int exitCode) =>
+            Machine.Run("mono", $"LegacyCleaner.exe {arguments}", out exitCode);
 
         // A legacy product whose setup.exe writes its arguments to a file and exits with 7
         static string InstallProduct(string key, string guid)
@@ -51,7 +53,7 @@ namespace Tests
                 return Process.Start(Path.Combine(folder, name), "60");
             }).ToArray();
 
-            string output = LegacyCleaner($"{guid} lcstopa.exe,lcstopb /verbose");
+            string output = LegacyCleaner($"{guid} lcstopa.exe,lcstopb /verbose", out int exitCode);
 
             Assert.All(running, process => Assert.True(process.WaitForExit(5000)));
             Assert.Contains("Stopped 2/2 processes", output);
@@ -59,6 +61,7 @@ namespace Tests
             Assert.Contains($"Dlg0={guid}-SdWelcomeMaint-0", File.ReadAllText(answerFile));
             Assert.Equal($"/s /f1{answerFile}", File.ReadAllText(Path.Combine(folder, "arguments")).TrimEnd('\n'));
             Assert.Contains("Exit Code: 7", output);
+            Assert.Equal(7, exitCode);
         }
 
         [Fact]
@@ -79,10 +82,11 @@ namespace Tests
             string guid = $"{Guid.NewGuid():B}";
             Machine.Register(Machine.Uninstall + guid, @"C:\Product\setup.exe -removeonly");
 
-            string output = LegacyCleaner($"{guid} /verbose");
+            string output = LegacyCleaner($"{guid} /verbose", out int exitCode);
 
             Assert.Contains("Remove Failed", output);
             Assert.Contains("Exit Code: 195935983", output);
+            Assert.Equal(195935983 & 0xFF, exitCode); // Unix keeps an exit code's low byte
         }
     }
 }

@@ -34,15 +34,18 @@ namespace Tests
         {
             string path = Path.Combine(folder, name);
             File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
-            Run("chmod", $"+x \"{path}\"");
+            Run("chmod", $"+x \"{path}\"", out _);
         }
 
-        public static string Run(string fileName, string arguments)
+        public static string Run(string fileName, string arguments, out int exitCode)
         {
             var startInfo = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process process = Process.Start(startInfo))
             {
-                return process.StandardOutput.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                exitCode = process.ExitCode;
+                return output;
             }
         }
     }

@@ -95,6 +95,7 @@ namespace LegacyCleaner
 
         int exitCode = Remove(regValue, guid);
         Log($"Exit Code: {exitCode}");
+        return exitCode;
       }
       else
       {
