@@ -87,7 +87,7 @@ namespace LegacyCleaner
         Log($"Process names: {processesToStop}");
       }
 
-      string regValue = SeachRegistry(guid);
+      string regValue = SearchRegistry(guid);
       if (!string.IsNullOrEmpty(regValue))
       {
         if (!string.IsNullOrEmpty(processesToStop))
@@ -105,24 +105,24 @@ namespace LegacyCleaner
       return 0;
     }
 
-    private static int Remove(string junk, string guid)
+    private static int Remove(string uninstallString, string guid)
     {
       int index, exitCode = 0;
       string processPath, arguments, path;
 
       try
       {
-        index = junk.LastIndexOf('\\') + 1;
+        index = uninstallString.LastIndexOf('\\') + 1;
 
-        string dir = junk.Substring(0, index);
+        string dir = uninstallString.Substring(0, index);
         //Get only the path to the file
-        processPath = dir + junk.Substring(index, junk.LastIndexOf('"') - index) + '"';
+        processPath = dir + uninstallString.Substring(index, uninstallString.LastIndexOf('"') - index) + '"';
         path = $"{dir}setup.iss\"";
 
         arguments = $"/s /f1{path}";
 
 
-        Log($"Registry Values Parsed");
+        Log("Registry Values Parsed");
 
         string target = path.Trim('"');
         File.WriteAllLines(target, AnswerFile(guid));
@@ -144,7 +144,7 @@ namespace LegacyCleaner
       return exitCode;
     }
 
-    private static string SeachRegistry(string guid)
+    private static string SearchRegistry(string guid)
     {
       Log("Searching Registry");
 
