@@ -2,7 +2,6 @@ using Minotec.Bootstrapper.Model;
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Windows;
 using Microsoft.Win32;
 
 namespace Minotec.Bootstrapper
@@ -40,21 +39,21 @@ namespace Minotec.Bootstrapper
             }
 
             // Check and flip between 32 bit and 64 bit Program Files also
-            var programFiles32 = Environment.GetEnvironmentVariable("ProgramW6432");
-            var programFiles64 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+            var programFiles64 = Environment.GetEnvironmentVariable("ProgramW6432");
+            var programFiles32 = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
 
-            if (String.IsNullOrEmpty(programFiles32) || String.IsNullOrEmpty(programFiles64))
+            if (String.IsNullOrEmpty(programFiles64) || String.IsNullOrEmpty(programFiles32))
             {
                 return null;
             }
 
-            var flippedPath = possiblePath.Replace(programFiles32, programFiles64);
+            var flippedPath = possiblePath.Replace(programFiles64, programFiles32);
             if (Directory.Exists(flippedPath))
             {
                 return flippedPath;
             }
 
-            flippedPath = possiblePath.Replace(programFiles64, programFiles32);
+            flippedPath = possiblePath.Replace(programFiles32, programFiles64);
             if (Directory.Exists(flippedPath))
             {
                 return flippedPath;
